@@ -1,0 +1,40 @@
+using System;
+using System.Text;
+
+using System.Resources; // ResourceManager
+namespace Proxy.Mono.Utility.PrxCom
+{
+    public class HRESULT
+    {
+        public static bool SUCCEEDED(int a)
+        {
+            // The top bit is the failure flag, so every negative code fails, and zero or any
+            // positive code succeeds.
+            return ((a & 0x80000000) == 0);
+        }
+
+        public static bool FAILED(int a)
+        {
+            return !(HRESULT.SUCCEEDED(a)); 
+        }
+
+        /// <summary>
+        /// Return the contents of the Resource file for this HRESULT in the "current" language
+        /// </summary>
+        public static string GetProxyErrorString(int a)
+        {
+            try
+            {
+                // The resource key is the code as lowercase, zero-padded hex, so -1 looks up
+                // "0xffffffff".
+                String sErrorResource = String.Format("0x{0:x8}", a);
+                return PrxMessages.ResourceManager.GetString(sErrorResource);
+            }
+            catch (Exception)
+            {
+                return "Unknown error";
+            }
+        }
+
+    }
+}

@@ -1,0 +1,3 @@
+namespace Proxy.Mono.Host.PrxTerminalFrontendLib
+{
+}

@@ -1,4 +1,6 @@
 using System;
+using System.Text;
+using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Utility.PrxCom;
 
 // 003: a record of fields, an HRESULT's message, a hidden secret.
@@ -9,3 +11,20 @@ fields.GetField(2, out int number);
 Console.WriteLine($"003 record: {fields.GetNumFields()} fields, {fields.Data.Length} bytes, field 2 = {number}");
 Console.WriteLine($"003 0x80070005: {HRESULT.GetProxyErrorString(unchecked((int)0x80070005))} FAILED = {HRESULT.FAILED(unchecked((int)0x80070005))}");
 Console.WriteLine($"003 hidden secret: {Misc.HideSecret("password")}");
+
+// 002: a secure session between a server and a client; the client encrypts, the server decrypts.
+var factory = new CryptoV6Factory();
+ICryptoV6 server = factory.Create();
+ICryptoV6 client = factory.Create();
+server.InitializeServerSession(out dhInitiate_V6 initiate, out ushort[] suites);
+byte[] offered = new byte[suites.Length * 2];
+Buffer.BlockCopy(suites, 0, offered, 0, offered.Length);
+client.InitializeClientSessionWithCredentials(initiate, offered, "secret", out dhRespond_V6 respond, out dhCredentials_V6 credentials, out ushort suite);
+server.FinalizeServerSession(respond, credentials, suite, "secret", out bool credentialsValid);
+client.FinalizeClientSession(true);
+byte[] plain = Encoding.UTF8.GetBytes("a message for the server");
+byte[] cipher = new byte[plain.Length];
+byte[] decrypted = new byte[plain.Length];
+client.Encrypt(plain, 0, plain.Length, cipher, 0);
+server.Decrypt(cipher, decrypted);
+Console.WriteLine($"002 suite {suite:X4}, credentials valid = {credentialsValid}, encrypted {Convert.ToHexString(cipher, 0, 8)}..., decrypted \"{Encoding.UTF8.GetString(decrypted)}\"");

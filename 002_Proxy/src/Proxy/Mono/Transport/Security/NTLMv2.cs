@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.Security.Cryptography;
 using Mono.Security.Protocol.Ntlm;
-using Proxy.Debug;
+using static Proxy.Debug;
 using Proxy.Mono.Utility.PrxException;
 
 namespace Proxy.Mono.Transport.Security

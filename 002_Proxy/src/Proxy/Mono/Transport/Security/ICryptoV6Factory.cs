@@ -1,0 +1,7 @@
+namespace Proxy.Mono.Transport.Security
+{
+	public interface ICryptoV6Factory
+	{
+		ICryptoV6 Create();
+	}
+}

@@ -2,6 +2,8 @@ using System;
 using System.Text;
 using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Utility.PrxCom;
+using Proxy.Mono.Utility.PrxConfig;
+using Proxy.Mono.Utility.PrxPlatformInfo;
 
 // 003: a record of fields, an HRESULT's message, a hidden secret.
 var fields = new Record();
@@ -28,3 +30,9 @@ byte[] decrypted = new byte[plain.Length];
 client.Encrypt(plain, 0, plain.Length, cipher, 0);
 server.Decrypt(cipher, decrypted);
 Console.WriteLine($"002 suite {suite:X4}, credentials valid = {credentialsValid}, encrypted {Convert.ToHexString(cipher, 0, 8)}..., decrypted \"{Encoding.UTF8.GetString(decrypted)}\"");
+
+// 004: a value stored and read back by a second store; the platform's name and version.
+new PrxConfigMacOnDisk("example.config", "PrxExample").SetValue("greeting", "stored at " + DateTime.Now.ToString("T"));
+new PrxConfigMacOnDisk("example.config", "PrxExample").GetValue("greeting", out string greeting);
+var platform = new PrxPlatformInfoMac();
+Console.WriteLine($"004 read back: {greeting}; machine {platform.MachineName}, version {platform.PlatformVersion}");

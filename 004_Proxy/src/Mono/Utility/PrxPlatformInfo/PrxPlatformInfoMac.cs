@@ -118,9 +118,8 @@ namespace Proxy.Mono.Utility.PrxPlatformInfo
             }
         }
         /// <summary>
-        /// With four parts the third is skipped, so "a.b.c.d" becomes a.b.d. Any other count, such
-        /// as a single number, falls back to 10.0.0. A part that is not a number makes Int32.Parse
-        /// throw.
+        /// A count other than two to four parts, such as a single number, falls back to 10.0.0. A
+        /// part that is not a number makes Int32.Parse throw.
         /// </summary>
         public Version PlatformVersion
         {
@@ -130,7 +129,7 @@ namespace Proxy.Mono.Utility.PrxPlatformInfo
                 switch (sl.Length)
                 {
                     case 4:
-                        return new Version(Int32.Parse(sl[0].Trim()), Int32.Parse(sl[1].Trim()), Int32.Parse(sl[3].Trim()));
+                        return new Version(Int32.Parse(sl[0].Trim()), Int32.Parse(sl[1].Trim()), Int32.Parse(sl[2].Trim()));
                     case 3:
                         return new Version(Int32.Parse(sl[0].Trim()), Int32.Parse(sl[1].Trim()), Int32.Parse(sl[2].Trim()));
                     case 2:
@@ -149,14 +148,11 @@ namespace Proxy.Mono.Utility.PrxPlatformInfo
         }
 
 
-        /// <summary>
-        /// The maximum reported here is below the correct length.
-        /// </summary>
         public void GetConnectionNegotiatorEncryptionKeyLengths(out uint minimumLength, out uint correctLength, out uint maximumLength)
         {
             minimumLength = 1024;
             correctLength = 2048;
-            maximumLength = 1024;
+            maximumLength = 2048;
         }
 
 

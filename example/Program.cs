@@ -1,5 +1,8 @@
 using System;
+using System.Net.Sockets;
 using System.Text;
+using Proxy.Mono.Common.PrxClipboard;
+using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Utility.PrxConfig;
@@ -36,3 +39,18 @@ new PrxConfigMacOnDisk("example.config", "PrxExample").SetValue("greeting", "sto
 new PrxConfigMacOnDisk("example.config", "PrxExample").GetValue("greeting", out string greeting);
 var platform = new PrxPlatformInfoMac();
 Console.WriteLine($"004 read back: {greeting}; machine {platform.MachineName}, version {platform.PlatformVersion}");
+
+// 001: the clipboard listener, its text set over one connection and read over another.
+var listener = new ClipboardMessageServerListener();
+listener.Start(0);
+foreach (string text in new[] { "copied text", null })
+{
+    using var connection = new TcpClient("127.0.0.1", listener.Port);
+    var message = new Record();
+    if (text != null)
+        message.AddField(ClipboardMessageServer.TextField, text);
+    await MessageServer.WriteMessage(connection.GetStream(), message);
+    (await MessageServer.ReadMessage(connection.GetStream())).GetField(ClipboardMessageServer.TextField, out string clipboard);
+    Console.WriteLine($"001 {(text != null ? "set" : "read")} on port {listener.Port}: \"{clipboard}\"");
+}
+listener.Stop();

@@ -212,7 +212,8 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
             try
             {
                 var cmdLine = new List<string> { shell };
-                await ExecuteCmdRun(cmdLine);
+                if (await ExecuteCmdRun(cmdLine))
+                    await WriteHeader(false);
             }
             catch (Exception e)
             {

@@ -41,6 +41,17 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
         public static string CURSOR_POS(int row, int col) => $"\x1B[{row};{col}H";
         public static string CURSOR_POS((int row, int col) pos) => $"\x1B[{pos.row};{pos.col}H";
     }
+    enum EntityType
+    {
+        Number,
+        Symbol
+    }
+    enum CsiResult
+    {
+        Success,
+        Incomplete,
+        Invalid
+    }
     class Entity
     {
         public Entity(EntityType type)

@@ -34,20 +34,17 @@ namespace Foundation
 
     public class NSFileHandle : IDisposable
     {
-        private Stream stream_;
+        private MemoryStream buffer_;
 
-        internal NSFileHandle(Stream stream)
+        internal NSFileHandle(MemoryStream buffer)
         {
-            stream_ = stream;
+            buffer_ = buffer;
         }
 
         public NSData ReadToEnd(out NSError error)
         {
             error = null;
-            stream_.Position = 0;
-            var data = new MemoryStream();
-            stream_.CopyTo(data);
-            return new NSData(data.ToArray());
+            return new NSData(buffer_.ToArray());
         }
 
         public void Dispose()

@@ -146,7 +146,9 @@ namespace Proxy.Tests
             client.ReadUntil(TerminalClient.Prompt);
 
             client.Send("login\r");
-            Assert.Contains("Enter 'console' as the username to adopt the console user identity\r\n", client.ReadUntil("Username:"));
+            string choices = client.ReadUntil("Username:");
+            Assert.Contains($"Console user     = {Environment.MachineName}\\{TerminalHost.User}\r\n", choices);
+            Assert.Contains("Enter 'console' as the username to adopt the console user identity\r\n", choices);
             client.Send("console\r");
             Assert.Contains("Now logged in as prxtest. Default Shell is /bin/bash.\r\n", client.ReadUntil("$ "));
             client.Send("exit\r");

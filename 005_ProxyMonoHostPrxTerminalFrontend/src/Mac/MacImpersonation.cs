@@ -111,6 +111,19 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
         [DllImport("libc")]
         private static extern IntPtr calloc(IntPtr nmemb, IntPtr size);
 
+        // Effective ids (libc), switched while a function runs as this identity
+        [DllImport("libc")]
+        private static extern uint geteuid();
+
+        [DllImport("libc")]
+        private static extern uint getegid();
+
+        [DllImport("libc")]
+        private static extern int seteuid(uint uid);
+
+        [DllImport("libc")]
+        private static extern int setegid(uint gid);
+
         // instance fields
         private IntPtr _pamh = IntPtr.Zero; // pam handle
         private bool _disposed = false;
@@ -153,7 +166,24 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
             // and disposing the original does not affect the clone.
             return new MacImpersonation(User, Uid, Gid, Home, Shell, ResolvedUser);
         }
-        public Task RunImpersonatedAsync(Func<Task> func) => Task.CompletedTask;
+        public Task RunImpersonatedAsync(Func<Task> func)
+        {
+            // The effective ids belong to the whole process, so they hold this identity only while
+            // the function runs its synchronous part, up to its first await.
+            uint euid = geteuid();
+            uint egid = getegid();
+            setegid(Gid);
+            seteuid(Uid);
+            try
+            {
+                return func();
+            }
+            finally
+            {
+                seteuid(euid);
+                setegid(egid);
+            }
+        }
         public Task<T?> RunImpersonatedAsync<T>(Func<Task<T?>> func) => Task.FromResult(default(T));
 
         public bool IsElevated => false;

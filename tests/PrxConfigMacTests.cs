@@ -19,7 +19,7 @@ namespace Proxy.Tests
                 var records = new List<Dictionary<string, string>>
                 {
                     new Dictionary<string, string> { ["host"] = "a", ["port"] = "1" },
-                    new Dictionary<string, string> { ["host"] = "b" },
+                    new Dictionary<string, string> { ["host"] = "b", ["port"] = null },
                 };
                 store.SetValue("name", "value");
                 store.SetValue("list", records);

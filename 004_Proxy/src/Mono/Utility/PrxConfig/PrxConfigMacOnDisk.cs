@@ -107,7 +107,7 @@ namespace Proxy.Mono.Utility.PrxConfig
                         var item = new Dictionary<string, string>();
                         foreach (var each in (arr[i] as JsonObject)!)
                         {
-                            item.Add(each.Key, each.Value!.ToString());
+                            item.Add(each.Key, each.Value?.ToString());
                         }
                         value.Add(item);
                     }
@@ -216,25 +216,30 @@ namespace Proxy.Mono.Utility.PrxConfig
             }
             // Existing values are cleared only after the file opened, so a missing file keeps
             // anything set so far.
-            stringValues.Clear();
-            try
+            // Filled under the lock, because this can run on a pool thread while others read,
+            // set or save.
+            lock (this)
             {
-                var doc = new XmlDocument();
-                doc.Load(fs);
-                XmlNodeList list = doc.GetElementsByTagName("add");
-                for (int i = 0; i < list.Count; i++)
+                stringValues.Clear();
+                try
                 {
-                    // A repeated key makes Add throw, which ends the loop and leaves only the
-                    // entries read before it. A missing key or value attribute ends it the same
-                    // way.
-                    stringValues.Add(list[i].Attributes!["key"]!.InnerText, list[i].Attributes!["value"]!.InnerText);
+                    var doc = new XmlDocument();
+                    doc.Load(fs);
+                    XmlNodeList list = doc.GetElementsByTagName("add");
+                    for (int i = 0; i < list.Count; i++)
+                    {
+                        // A repeated key makes Add throw, which ends the loop and leaves only the
+                        // entries read before it. A missing key or value attribute ends it the same
+                        // way.
+                        stringValues.Add(list[i].Attributes!["key"]!.InnerText, list[i].Attributes!["value"]!.InnerText);
+                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                fs.Dispose();
-                Log.WriteError("Load Loading config file: {0} Error: {1}.", LocalUserConfigFilePath, ex.Message);
-                return;
+                catch (Exception ex)
+                {
+                    fs.Dispose();
+                    Log.WriteError("Load Loading config file: {0} Error: {1}.", LocalUserConfigFilePath, ex.Message);
+                    return;
+                }
             }
             fs.Dispose();
         }

@@ -46,8 +46,7 @@ namespace Proxy.Mono.Utility.PrxPlatformInfo
 
         /// <summary>
         /// Reads the user-visible Computer Name through scutil. If the task cannot launch, the .NET
-        /// machine name is used instead. "Unknown" is kept only when scutil produces no output
-        /// data.
+        /// machine name is used instead. "Unknown" is kept when scutil produces no output.
         /// </summary>
         internal static string MacComputerName
         {
@@ -75,7 +74,10 @@ namespace Proxy.Mono.Utility.PrxPlatformInfo
                                 {
                                     // scutil ends its output with a newline, which Trim removes.
                                     string res = (data!.ToString(Foundation.NSStringEncoding.UTF8)!).ToString()!.Trim();
-                                    mn = res;
+                                    if (res.Length > 0)
+                                    {
+                                        mn = res;
+                                    }
                                 }
                             }
                         }

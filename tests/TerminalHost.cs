@@ -44,6 +44,11 @@ namespace Proxy.Tests
 
         public int Port { get; }
 
+        public int ProcessId
+        {
+            get { return process_.Id; }
+        }
+
         public string Errors
         {
             get { lock (errors_) return errors_.ToString(); }

@@ -1,10 +1,13 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using Proxy.Mono.Host.PrxTerminalFrontendLib;
 
 namespace Proxy.Tests
 {
     public class TerminalHostTests : IClassFixture<TerminalHost>
     {
-        private const string Header = "Terminal Host [Version 11.0.1]\r\n";
+        private const string Header = "Terminal Host [Version 11.0.0]\r\n";
         private readonly TerminalHost host_;
 
         public TerminalHostTests(TerminalHost host)
@@ -131,6 +134,8 @@ namespace Proxy.Tests
             string output = client.ReadUntil(TerminalClient.Prompt);
             Assert.Contains("\r\nhello world\r\n", output);
             Assert.EndsWith(Header + "Now logged in as root. Default Shell is /bin/bash.\r\n\r\n\r>", output);
+            // The pseudo-terminal pairs of the programs that have ended are closed.
+            Assert.DoesNotContain(new DirectoryInfo($"/proc/{host_.ProcessId}/fd").GetFiles(), fd => fd.LinkTarget?.StartsWith("/dev/pt") == true);
 
             client.Send("nosuchprogram --flag\r");
             Assert.Contains("prxptyhelper: nosuchprogram: No such file or directory\r\n", client.ReadUntil(TerminalClient.Prompt));
@@ -153,6 +158,22 @@ namespace Proxy.Tests
             Assert.Contains("Now logged in as prxtest. Default Shell is /bin/bash.\r\n", client.ReadUntil("$ "));
             client.Send("exit\r");
             client.ReadUntil(TerminalClient.Prompt);
+        }
+
+        [Fact]
+        public void StopEndsASessionWaitingAtThePrompt()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var client = new TerminalClient(((IPEndPoint)listener.LocalEndpoint).Port);
+            using var server = listener.AcceptTcpClient();
+            listener.Stop();
+
+            var frontend = new TerminalFrontend(server.GetStream());
+            Task session = frontend.Start(new TerminalConfiguration(80, 24, null, false, null));
+            client.ReadUntil(TerminalClient.Prompt);
+            Assert.True(Task.Run(frontend.Stop).Wait(5000), "Stop did not return");
+            Assert.True(session.IsCompleted);
         }
 
         [Fact]

@@ -36,10 +36,9 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
             var assembly = System.Reflection.Assembly.GetEntryAssembly();
             var informationalVersion = assembly?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             var versionOfProgram = assembly?.GetName().Version;
-            // An informational version that is not a plain dotted number (for example one with a
-            // "+suffix") makes new Version throw in the constructor.
+            // A "+suffix" of build metadata on the informational version is left out.
             var version = informationalVersion ?? versionOfProgram?.ToString() ?? "11.0.0.1";
-            TerminalVersion = new Version(version);
+            TerminalVersion = new Version(version.Split('+')[0]);
         }
         private TerminalConfiguration CurrentConfiguration { get; set; } = null!;
         public int TerminalWidth { get { return CurrentConfiguration.TerminalWidth; } }
@@ -57,6 +56,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
                     throw new InvalidOperationException("Terminal is already running");
 
                 CurrentConfiguration = config;
+                CancellationCloseSignal = new CancellationTokenSource();
 
                 ProcMgr.Initialize();
 
@@ -93,21 +93,18 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
                 if (ProcessingTask == null)
                     throw new InvalidOperationException("Terminal is not running");
 
-                // Cancellation reaches only a program started through ExecuteCmdRun; a pending
-                // read in the line editor does not observe this token.
+                // Cancellation reaches a program started through ExecuteCmdRun and a pending read
+                // in the line editor.
                 CancellationCloseSignal.Cancel();
                 waitTask = ProcessingTask;
-                // Cleared before waiting, so Start may be called again once the lock is released.
                 ProcessingTask = null!;
 
+                // The processing task has ended before what it uses is shut down and disposed.
+                waitTask.Wait();
                 ProcMgr.Shutdown();
                 CurrentConfiguration.Dispose();
                 CurrentConfiguration = null!;
             }
-
-            // Blocks outside the lock, so the processing task can still take the lock while it
-            // finishes.
-            waitTask.Wait();
         }
         private async Task TerminalLoop() 
         {
@@ -173,7 +170,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
         }
         private async Task WriteVersion()
         {
-            var version = string.Format("{0}.{1}.{2}", TerminalVersion.Major, TerminalVersion.Minor, TerminalVersion.Revision);
+            var version = string.Format("{0}.{1}.{2}", TerminalVersion.Major, TerminalVersion.Minor, TerminalVersion.Build);
             await WriteOutput("PROXY Pro Terminal Host [Version " + version + "]" + TerminalFrontend.HelpLineEnd);
         }
         private async Task WriteUsername()
@@ -538,7 +535,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
             char[] buffer = new char[1];
             // Reads one decoded character at a time; a read count of 0 means the client closed the
             // stream.
-            if (await ClientStreamReader.ReadAsync(buffer, 0, 1) == 0)
+            if (await ClientStreamReader.ReadAsync(buffer.AsMemory(0, 1), CancellationCloseSignal.Token) == 0)
                 throw new EndOfStreamException();
 
             return buffer[0];

@@ -126,6 +126,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
 
         // instance fields
         private IntPtr _pamh = IntPtr.Zero; // pam handle
+        private GCHandle _passwordHandle; // the conversation's appdata, held until pam_end
         private bool _disposed = false;
 
         public MacImpersonation() { }
@@ -205,17 +206,17 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
 
             // Prepare conv structure and allocate a pinned GCHandle for password string
             var conv = new pam_conv { conv = s_pamConv, appdata_ptr = IntPtr.Zero };
-            GCHandle gch = default;
             try
             {
                 // The handle is not pinned; the conversation callback only resolves it back to the
                 // string through GCHandle.FromIntPtr. A null password is sent as an empty string.
-                gch = GCHandle.Alloc(password ?? string.Empty);
-                IntPtr appdataPtr = GCHandle.ToIntPtr(gch);
+                _passwordHandle = GCHandle.Alloc(password ?? string.Empty);
+                IntPtr appdataPtr = GCHandle.ToIntPtr(_passwordHandle);
                 conv.appdata_ptr = appdataPtr;
 
-                // The conv struct and password handle only need to live for the calls below,
-                // because the handle is freed in finally once this method returns.
+                // pam_start copies the conv struct. PAM may call the conversation until pam_end,
+                // during pam_open_session too, so the password handle is freed here only when the
+                // transaction has already ended, and otherwise in Dispose.
                 int rc = pam_start(DefaultPamService, pamUser, ref conv, out _pamh);
                 if (rc != PAM_SUCCESS)
                 {
@@ -265,7 +266,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
             }
             finally
             {
-                if (gch.IsAllocated) gch.Free();
+                if (_pamh == IntPtr.Zero && _passwordHandle.IsAllocated) _passwordHandle.Free();
             }
         }
 
@@ -434,6 +435,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
                     pam_end(_pamh, status);
                     _pamh = IntPtr.Zero;
                 }
+                if (_passwordHandle.IsAllocated) _passwordHandle.Free();
             }
             catch (Exception ex)
             {

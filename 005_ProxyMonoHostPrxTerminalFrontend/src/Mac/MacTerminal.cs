@@ -63,10 +63,10 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
 
             ProcMgr.AddProcess(process);
 
-            var cancellationTokenSource = new CancellationTokenSource();
+            using var cancellationTokenSource = new CancellationTokenSource();
             // The linked source lets the relay loops be stopped here on teardown without
             // cancelling the caller's token.
-            cancellationToken.Register(() => cancellationTokenSource.Cancel());
+            using var registration = cancellationToken.Register(() => cancellationTokenSource.Cancel());
 
             Task pipeToOutputTask = Task.Run(async () => await CopyFdToOutput(pseudoConsole.masterFd, clientStream, cancellationTokenSource.Token));
 
@@ -118,6 +118,9 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
                     Log.WriteException(ex);
                 }
             }
+
+            // Both relays have stopped before the pseudo console's descriptors are closed.
+            await Task.WhenAll(pipeToOutputTask, writeToProcessTask);
 
             if(process.DotNetProcess.HasExited)
             {

@@ -1,10 +1,10 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
 {
     /// <summary>
-    /// Holds the pty pair and its size. Dispose does nothing, so the descriptors are not closed
-    /// here.
+    /// Holds the pty pair and its size; Dispose closes both descriptors.
     /// </summary>
     internal sealed class PseudoConsole : IDisposable
     {
@@ -35,8 +35,13 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
             return new PseudoConsole(master, slave, slaveName, height, width);
         }
 
+        [DllImport("libc")]
+        private static extern int close(int fd);
+
         public void Dispose()
         {
+            close(masterFd);
+            close(slaveFd);
         }
     }
 }

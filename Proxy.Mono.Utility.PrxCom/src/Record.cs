@@ -22,7 +22,7 @@ namespace Proxy.Mono.Utility.PrxCom
         public Record(byte[] pData)
         {
             m_pData = new byte[pData.Length];
-            Array.Copy((Array)pData, (Array)m_pData, pData.Length);
+            Array.Copy(pData, m_pData, pData.Length);
         }
         public Record(Record oOtherRecord)
         {
@@ -44,13 +44,13 @@ namespace Proxy.Mono.Utility.PrxCom
             // The cached stream wraps the old array, so it is dropped and rebuilt over the new one
             // on next use.
             this.m_pData = new byte[nLength];
-            this.reader = (BinaryReader)null;
-            this.writer = (BinaryWriter)null;
-            this.stream = (MemoryStream)null;
+            this.reader = null;
+            this.writer = null;
+            this.stream = null;
             // A null or empty source leaves an empty record.
             if (nLength <= 0)
                 return;
-            Array.Copy((Array)pData, nOffset, (Array)this.m_pData, 0, nLength);
+            Array.Copy(pData, nOffset, this.m_pData, 0, nLength);
         }
         public byte[] Data
         {
@@ -62,55 +62,55 @@ namespace Proxy.Mono.Utility.PrxCom
         public uint GetNumFields()
         {
             int nOffset = 0;
-            uint num = 0;
+            uint count = 0;
             uint pID;
             int pnDataOffset;
             uint pcbData;
             while (this.NextField(ref nOffset, out pID, out pnDataOffset, out pcbData))
-                ++num;
-            return num;
+                ++count;
+            return count;
         }
         public bool GetField(uint nID, out byte[] ppData)
         {
-            ppData = (byte[])null;
+            ppData = null;
             uint pcbData;
-            int fieldInfo = this.GetFieldInfo(nID, out pcbData);
-            if (fieldInfo < 0)
+            int dataOffset = this.GetFieldInfo(nID, out pcbData);
+            if (dataOffset < 0)
                 return false;
-            ppData = new byte[(int)pcbData];
-            Array.Copy((Array)this.m_pData, fieldInfo, (Array)ppData, 0, (int)pcbData);
+            ppData = new byte[pcbData];
+            Array.Copy(this.m_pData, dataOffset, ppData, 0, (int)pcbData);
             return true;
         }
         public bool GetField(uint nID, out uint pValue)
         {
             pValue = 0U;
             uint pcbData;
-            int fieldInfo = this.GetFieldInfo(nID, out pcbData);
+            int dataOffset = this.GetFieldInfo(nID, out pcbData);
             // Only 4-byte fields read as integers; any other size returns false.
-            if (fieldInfo < 0 || (int)pcbData != 4)
+            if (dataOffset < 0 || pcbData != 4)
                 return false;
-            this.Stream.Seek((long)fieldInfo, SeekOrigin.Begin);
+            this.Stream.Seek(dataOffset, SeekOrigin.Begin);
             pValue = this.Reader.ReadUInt32();
             return true;
         }
         public bool GetField(uint nID, out int pValue)
         {
             pValue = 0;
-            uint pValue1 = 0U;
+            uint uValue = 0U;
             // Reinterprets the same 4 bytes, so a stored 0xFFFFFFFF reads back as -1.
-            bool field = this.GetField(nID, out pValue1);
-            if (field)
-                pValue = (int)pValue1;
-            return field;
+            bool found = this.GetField(nID, out uValue);
+            if (found)
+                pValue = (int)uValue;
+            return found;
         }
         public bool GetField(uint nID, out string pbstr)
         {
-            pbstr = (string)null;
+            pbstr = null;
             uint pcbData;
-            int fieldInfo = this.GetFieldInfo(nID, out pcbData);
-            if (fieldInfo < 0)
+            int dataOffset = this.GetFieldInfo(nID, out pcbData);
+            if (dataOffset < 0)
                 return false;
-            pbstr = Encoding.UTF8.GetString(this.m_pData, fieldInfo, (int)pcbData);
+            pbstr = Encoding.UTF8.GetString(this.m_pData, dataOffset, (int)pcbData);
             return true;
         }
         public int GetFieldInfo(uint nID, out uint pcbData)
@@ -130,11 +130,11 @@ namespace Proxy.Mono.Utility.PrxCom
             pcbData = 0U;
             // A header needs 4 bytes, so a trailing partial header ends the walk; the data length
             // itself is not checked here.
-            if ((long)(nOffset + 4) > (long)this.m_pData.Length)
+            if (nOffset + 4 > this.m_pData.Length)
                 return false;
-            this.Stream.Seek((long)nOffset, SeekOrigin.Begin);
-            pID = (uint)this.Reader.ReadUInt16();
-            pcbData = (uint)this.Reader.ReadUInt16();
+            this.Stream.Seek(nOffset, SeekOrigin.Begin);
+            pID = this.Reader.ReadUInt16();
+            pcbData = this.Reader.ReadUInt16();
             pnDataOffset = nOffset + 4;
             // For example, a field at offset 0 with 4 data bytes moves nOffset to 8.
             nOffset += 4 + (int)pcbData;
@@ -145,17 +145,16 @@ namespace Proxy.Mono.Utility.PrxCom
             // Resize moves the data to a new array, so the stream, reader and writer still point
             // at the old one and must be discarded.
             Array.Resize<byte>(ref this.m_pData, nLength);
-            this.writer = (BinaryWriter)null;
-            this.reader = (BinaryReader)null;
-            this.stream = (MemoryStream)null;
+            this.writer = null;
+            this.reader = null;
+            this.stream = null;
         }
         public void AddField(uint nID, byte[] pData)
         {
-            int length1 = this.m_pData.Length;
+            int oldLength = this.m_pData.Length;
             // Existing fields keep their offsets; the new header and data go at the old end.
-            int length2 = this.m_pData.Length + pData.Length + 4;
-            this.Realloc(length2);
-            this.Stream.Seek((long)length1, SeekOrigin.Begin);
+            this.Realloc(oldLength + pData.Length + 4);
+            this.Stream.Seek(oldLength, SeekOrigin.Begin);
             this.Writer.Write((UInt16)nID);
             this.Writer.Write((UInt16)pData.Length);
             this.Writer.Write(pData);
@@ -168,43 +167,43 @@ namespace Proxy.Mono.Utility.PrxCom
             else
                 this.AddField(nID, new byte[0]);
         }
-        public void AddField(uint nID, int a)
+        public void AddField(uint nID, int nValue)
         {
             // On a little-endian machine, AddField(7, 5) appends 07 00 04 00 05 00 00 00.
-            this.AddField(nID, BitConverter.GetBytes(a));
+            this.AddField(nID, BitConverter.GetBytes(nValue));
         }
 
-        public void AddField(uint nID, uint a)
+        public void AddField(uint nID, uint nValue)
         {
-            this.AddField(nID, BitConverter.GetBytes(a));
+            this.AddField(nID, BitConverter.GetBytes(nValue));
         }
 
         private Record.FieldPrefix GetFieldPrefix(uint nID)
         {
-            int num = 0;
+            int nOffset = 0;
             Record.FieldPrefix fieldPrefix = new Record.FieldPrefix();
             this.Stream.Seek(0L, SeekOrigin.Begin);
             // Only the start offset is checked, so a header running past the end makes ReadUInt16
             // throw.
-            while (num < this.m_pData.Length)
+            while (nOffset < this.m_pData.Length)
             {
-                fieldPrefix.nOffset = num;
-                fieldPrefix.nID = (uint)this.Reader.ReadUInt16();
-                fieldPrefix.nSize = (uint)this.Reader.ReadUInt16();
+                fieldPrefix.nOffset = nOffset;
+                fieldPrefix.nID = this.Reader.ReadUInt16();
+                fieldPrefix.nSize = this.Reader.ReadUInt16();
                 // Returns the first match, so later fields with the same ID are never found by ID;
                 // an ID above 65535 never matches.
-                if ((int)fieldPrefix.nID == (int)nID)
+                if (fieldPrefix.nID == nID)
                     return fieldPrefix;
-                num += (int)fieldPrefix.nSize + 4;
-                this.Stream.Seek((long)num, SeekOrigin.Begin);
+                nOffset += (int)fieldPrefix.nSize + 4;
+                this.Stream.Seek(nOffset, SeekOrigin.Begin);
             }
-            return (Record.FieldPrefix)null;
+            return null;
         }
         private MemoryStream Stream
         {
             get
             {
-                if (object.ReferenceEquals((object)this.stream, (object)null))
+                if (object.ReferenceEquals(this.stream, null))
                     this.stream = new MemoryStream(this.m_pData);
                 return this.stream;
             }
@@ -213,8 +212,8 @@ namespace Proxy.Mono.Utility.PrxCom
         {
             get
             {
-                if (object.ReferenceEquals((object)this.reader, (object)null))
-                    this.reader = new BinaryReader((Stream)this.Stream);
+                if (object.ReferenceEquals(this.reader, null))
+                    this.reader = new BinaryReader(this.Stream);
                 return this.reader;
             }
         }
@@ -222,8 +221,8 @@ namespace Proxy.Mono.Utility.PrxCom
         {
             get
             {
-                if (object.ReferenceEquals((object)this.writer, (object)null))
-                    this.writer = new BinaryWriter((Stream)this.Stream);
+                if (object.ReferenceEquals(this.writer, null))
+                    this.writer = new BinaryWriter(this.Stream);
                 return this.writer;
             }
         }

@@ -24,8 +24,7 @@ namespace Proxy.Mono.Transport.Security
         //-----------------------------------------------
         public ICryptoV6 Create()
         {
-            ICryptoV6 crypto = new CryptoV6(DHFactory, SSPIFactory);
-            return crypto;
+            return new CryptoV6(DHFactory, SSPIFactory);
         }
 
         //-----------------------------------------------
@@ -124,10 +123,10 @@ namespace Proxy.Mono.Transport.Security
             
             //Return the pkt & Finish
             initiate = new dhInitiate_V6();
-            initiate.p = (byte[])((byte[])dhCrypto2048_p).Clone();
-            initiate.g = (byte[])((byte[])dhCrypto2048_g).Clone();
+            initiate.p = (byte[])dhCrypto2048_p.Clone();
+            initiate.g = (byte[])dhCrypto2048_g.Clone();
             initiate.public_key = (DiffieHellmanPrx != null) ? DiffieHellmanPrx.CreateKeyExchange() : dhm_.CreateKeyExchange();
-            initiate.random = (byte[])((byte[])local_random_).Clone();
+            initiate.random = (byte[])local_random_.Clone();
 
             IsInitalized = true;
         }
@@ -162,11 +161,11 @@ namespace Proxy.Mono.Transport.Security
             }
             else if(dhm_ != null)
             {
-                ((IDisposable)dhm_).Dispose();
+                dhm_.Dispose();
                 dhm_ = null;
             }
 
-            peer_random_ = (byte[])((byte[])respond.random).Clone();
+            peer_random_ = (byte[])respond.random.Clone();
 
             ComputeKeysFromDH(kxKeyPayload);
 
@@ -219,7 +218,7 @@ namespace Proxy.Mono.Transport.Security
             }
             else if (dhm_ != null)
             {
-                ((IDisposable)dhm_).Dispose();
+                dhm_.Dispose();
                 dhm_ = null;
             }
 
@@ -357,9 +356,7 @@ namespace Proxy.Mono.Transport.Security
             if (ntlm_auth_ == null)
                 throw new ProxySecurityException("Missing call to NTLMv2Initialize().");
             
-            bool bRet = ntlm_auth_.CheckSign(payload, signature);
-
-            return bRet;
+            return ntlm_auth_.CheckSign(payload, signature);
 
 
         }
@@ -377,9 +374,9 @@ namespace Proxy.Mono.Transport.Security
         }
 
         //-----------------------------------------------
-        public void Decrypt(byte[] bstrIn, int i, int l1, byte[] bstrOut, int j)
+        public void Decrypt(byte[] bstrIn, int inOffset, int count, byte[] bstrOut, int outOffset)
         {
-            decryptor_.Transform(bstrIn, i, l1, bstrOut, j);
+            decryptor_.Transform(bstrIn, inOffset, count, bstrOut, outOffset);
         }
 
         //-----------------------------------------------
@@ -422,9 +419,7 @@ namespace Proxy.Mono.Transport.Security
             client_stream_key_Iv_ = new byte[EncryptionKeySize];
             server_stream_key_Iv_ = new byte[EncryptionKeySize];
 
-            byte[] bstrTmp = bstrKey;
-
-            System.Array.Copy(bstrTmp, 0, client_session_key_, 0, EncryptionKeySize);
+            System.Array.Copy(bstrKey, 0, client_session_key_, 0, EncryptionKeySize);
             System.Array.Copy(bstrKey, EncryptionKeySize, server_session_key_, 0, EncryptionKeySize);
             System.Array.Copy(bstrKey, EncryptionKeySize * 2, client_stream_key_, 0, EncryptionKeySize);
             System.Array.Copy(bstrKey, EncryptionKeySize * 3, server_stream_key_, 0, EncryptionKeySize);
@@ -635,19 +630,17 @@ namespace Proxy.Mono.Transport.Security
         public bool SetAgreedEncryptionSuite(
             ushort suite)
         {
-            var suite_num = suite;
-
             //Check if it's in the local ones
             var opts = SplitStringToSuites("A4A3A233R2");
 
-            if (!opts.Any(s => s == suite_num))
+            if (!opts.Any(s => s == suite))
             {
                 return false;
             }
 
 
-            AgreedEncSuite = suite_num;
-            EncryptionKeySize = EncSuiteToKeySize(suite_num);
+            AgreedEncSuite = suite;
+            EncryptionKeySize = EncSuiteToKeySize(suite);
 
             return true;
         }

@@ -23,7 +23,7 @@ namespace Proxy.Mono.Transport.Security
 
 		void Encrypt(byte[] bstrIn, int inOffset, int count, byte[] bstrOut, int outOffset);
 		void Decrypt(byte[] bstrIn, byte[] bstrOut);
-		void Decrypt(byte[] bstrIn, int i, int l1, byte[] bstrOut, int j);
+		void Decrypt(byte[] bstrIn, int inOffset, int count, byte[] bstrOut, int outOffset);
 
 		ushort[] GetPrefferedEncryptionSuitesAsWORDs();
 		string GetPrefferedEncryptionSuitesAsString(byte[] suites);

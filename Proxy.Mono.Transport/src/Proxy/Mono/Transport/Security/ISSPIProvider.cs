@@ -6,11 +6,11 @@ namespace Proxy.Mono.Transport.Security
 	/// </summary>
 	public interface ISSPIProvider
 	{
-		void Initialize(string domeinw, string username, string password, string url);
+		void Initialize(string domain, string username, string password, string url);
 
-		byte[] GenerateOutboundContext(byte[] l);
+		byte[] GenerateOutboundContext(byte[] inboundContext);
 
-		byte[] Sign(byte[] l);
+		byte[] Sign(byte[] payload);
 
 		bool CheckSign(byte[] data, byte[] sign);
 

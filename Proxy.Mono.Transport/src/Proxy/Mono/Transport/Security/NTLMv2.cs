@@ -126,8 +126,7 @@ namespace Proxy.Mono.Transport.Security
 				throw new ProxySecurityException(
 					String.Format("NTLMv2: wrong state: called Sign() when state is: {0}.", state_));
 			}
-			var cryptogram = client_signing.Sign(plaintext);
-			return cryptogram;
+			return client_signing.Sign(plaintext);
 		}
 		
 		/// <summary>

@@ -164,13 +164,12 @@ namespace Proxy.Mono.Utility.PrxConfig
                 {
                     var old_str = stringValues[key];
 
-                    var new_str = $@"{json_str}";
-                    save_file = old_str != new_str;
-                    stringValues[key] = new_str;
+                    save_file = old_str != json_str;
+                    stringValues[key] = json_str;
                 }
                 else
                 {
-                    stringValues.Add(key, $@"{json_str}");
+                    stringValues.Add(key, json_str);
                     save_file = true;
                 }
                 if (save_file)

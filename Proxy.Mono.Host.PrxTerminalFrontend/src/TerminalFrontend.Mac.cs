@@ -12,7 +12,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
     {
         private const string HelpLineEnd = "\r\n";
         private const string HelpParagraphEnd = "\r\n\r\n";
-        private Task? ProcessingTask = null!;
+        private Task? ProcessingTask = null;
         private object Lock = new object();
         private CancellationTokenSource CancellationCloseSignal = new CancellationTokenSource();
         private Version TerminalVersion = new Version(0, 1, 1);
@@ -97,7 +97,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
                 // in the line editor.
                 CancellationCloseSignal.Cancel();
                 waitTask = ProcessingTask;
-                ProcessingTask = null!;
+                ProcessingTask = null;
 
                 // The processing task has ended before what it uses is shut down and disposed.
                 waitTask.Wait();
@@ -109,8 +109,8 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
         private async Task TerminalLoop() 
         {
             TerminalLoopAction loopAction = ActionContinue;
-            // ExecuteCommand in the shown code always returns ActionContinue, so this loop is left
-            // only by an exception.
+            // ExecuteCommand always returns ActionContinue, so this loop is left only by an
+            // exception.
             while (loopAction.Action == TerminalLoopAction.ActionType.Continue)
             {
                 await WritePrompt();
@@ -430,15 +430,15 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
             // Arguments are re-joined with single spaces and the quotes are already stripped, so
             // an argument that contained spaces is split again by whatever parses the string
             // passed to StartAsUser.
-            var cmdLine = "";
+            var arguments = "";
             for (int i = 1; i < cmdParsed.Count; ++i)
             {
-                cmdLine += cmdParsed[i];
+                arguments += cmdParsed[i];
                 if (i < cmdParsed.Count - 1)
-                    cmdLine += " ";
+                    arguments += " ";
             }
 
-            Log.WriteInfo("Shell ExecuteCmdRun " + program + " " + cmdLine);
+            Log.WriteInfo("Shell ExecuteCmdRun " + program + " " + arguments);
 
             // Obtained before the anonymous check so the finally block always has an object to
             // dispose.
@@ -449,7 +449,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib
                     throw new Exception("An anonymous identity cannot perform an impersonation");
 
                 var trm = new Mac.MacTerminal(ProcMgr);
-                await trm.StartAsUser(program + " " + cmdLine, CurrentConfiguration.TerminalWidth, CurrentConfiguration.TerminalHeight, ClientStream, impersonation, CancellationCloseSignal.Token);
+                await trm.StartAsUser(program + " " + arguments, CurrentConfiguration.TerminalWidth, CurrentConfiguration.TerminalHeight, ClientStream, impersonation, CancellationCloseSignal.Token);
             }
             catch (FileNotFoundException e)
             {

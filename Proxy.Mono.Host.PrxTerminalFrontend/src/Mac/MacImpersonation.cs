@@ -204,15 +204,14 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
             // the first handle.
             if (_pamh != IntPtr.Zero) throw new InvalidOperationException("A PAM session has already been established for this instance.");
 
-            // Prepare conv structure and allocate a pinned GCHandle for password string
+            // Prepare conv structure and allocate a GCHandle for password string
             var conv = new pam_conv { conv = s_pamConv, appdata_ptr = IntPtr.Zero };
             try
             {
                 // The handle is not pinned; the conversation callback only resolves it back to the
                 // string through GCHandle.FromIntPtr. A null password is sent as an empty string.
                 _passwordHandle = GCHandle.Alloc(password ?? string.Empty);
-                IntPtr appdataPtr = GCHandle.ToIntPtr(_passwordHandle);
-                conv.appdata_ptr = appdataPtr;
+                conv.appdata_ptr = GCHandle.ToIntPtr(_passwordHandle);
 
                 // pam_start copies the conv struct. PAM may call the conversation until pam_end,
                 // during pam_open_session too, so the password handle is freed here only when the
@@ -251,7 +250,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
                 }
 
                 rc = pam_setcred(_pamh, PAM_ESTABLISH_CRED);
-                if (rc != PAM_SUCCESS && rc != 0)
+                if (rc != PAM_SUCCESS)
                 {
                     string err = GetPamErrorString(_pamh, rc);
                     Log.WriteError($"pam_setcred(PAM_ESTABLISH_CRED) failed for '{pamUser}': {err} ({rc})");
@@ -431,8 +430,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
                     }
 
                     // End PAM transaction and release handle
-                    var status = (int)PAM_SUCCESS;
-                    pam_end(_pamh, status);
+                    pam_end(_pamh, PAM_SUCCESS);
                     _pamh = IntPtr.Zero;
                 }
                 if (_passwordHandle.IsAllocated) _passwordHandle.Free();

@@ -143,7 +143,7 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
                         break;
                     }
 
-                    int bytesRead = LibC.read(fd, buffer, 4096);
+                    int bytesRead = LibC.read(fd, buffer, buffer.Length);
                     // A return of 0 means end of file on the pty master, so the relay stops.
                     if (bytesRead == 0)
                     {
@@ -275,11 +275,10 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
 
         private static AutoResetEvent WaitForExit(Process process)
         {
-            var waitForExit = new AutoResetEvent(false)
+            return new AutoResetEvent(false)
             {
                 SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(process.ProcessId, false)
             };
-            return waitForExit;
         }
     }
 }

@@ -82,8 +82,8 @@ namespace Proxy.Mono.Host.PrxTerminalFrontendLib.Mac
             {
                 throw new ArgumentException($"Group '{groupname}' not found");
             }
-            var pwd = Marshal.PtrToStructure<group>(gr);
-            return pwd.gr_gid;
+            var grp = Marshal.PtrToStructure<group>(gr);
+            return grp.gr_gid;
         }
 
         static string[] GetCurrentEnvironment()

@@ -8,16 +8,16 @@ using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Utility.PrxConfig;
 using Proxy.Mono.Utility.PrxPlatformInfo;
 
-// 003: a record of fields, an HRESULT's message, a hidden secret.
+// PrxCom: a record of fields, an HRESULT's message, a hidden secret.
 var fields = new Record();
 fields.AddField(1, "hello");
 fields.AddField(2, 42);
 fields.GetField(2, out int number);
-Console.WriteLine($"003 record: {fields.GetNumFields()} fields, {fields.Data.Length} bytes, field 2 = {number}");
-Console.WriteLine($"003 0x80070005: {HRESULT.GetProxyErrorString(unchecked((int)0x80070005))} FAILED = {HRESULT.FAILED(unchecked((int)0x80070005))}");
-Console.WriteLine($"003 hidden secret: {Misc.HideSecret("password")}");
+Console.WriteLine($"PrxCom record: {fields.GetNumFields()} fields, {fields.Data.Length} bytes, field 2 = {number}");
+Console.WriteLine($"PrxCom 0x80070005: {HRESULT.GetProxyErrorString(unchecked((int)0x80070005))} FAILED = {HRESULT.FAILED(unchecked((int)0x80070005))}");
+Console.WriteLine($"PrxCom hidden secret: {Misc.HideSecret("password")}");
 
-// 002: a secure session between a server and a client; the client encrypts, the server decrypts.
+// Transport: a secure session between a server and a client; the client encrypts, the server decrypts.
 var factory = new CryptoV6Factory();
 ICryptoV6 server = factory.Create();
 ICryptoV6 client = factory.Create();
@@ -32,15 +32,15 @@ byte[] cipher = new byte[plain.Length];
 byte[] decrypted = new byte[plain.Length];
 client.Encrypt(plain, 0, plain.Length, cipher, 0);
 server.Decrypt(cipher, decrypted);
-Console.WriteLine($"002 suite {suite:X4}, credentials valid = {credentialsValid}, encrypted {Convert.ToHexString(cipher, 0, 8)}..., decrypted \"{Encoding.UTF8.GetString(decrypted)}\"");
+Console.WriteLine($"Transport suite {suite:X4}, credentials valid = {credentialsValid}, encrypted {Convert.ToHexString(cipher, 0, 8)}..., decrypted \"{Encoding.UTF8.GetString(decrypted)}\"");
 
-// 004: a value stored and read back by a second store; the platform's name and version.
+// PrxConfigMac: a value stored and read back by a second store; the platform's name and version.
 new PrxConfigMacOnDisk("example.config", "PrxExample").SetValue("greeting", "stored at " + DateTime.Now.ToString("T"));
 new PrxConfigMacOnDisk("example.config", "PrxExample").GetValue("greeting", out string greeting);
 var platform = new PrxPlatformInfoMac();
-Console.WriteLine($"004 read back: {greeting}; machine {platform.MachineName}, version {platform.PlatformVersion}");
+Console.WriteLine($"PrxConfigMac read back: {greeting}; machine {platform.MachineName}, version {platform.PlatformVersion}");
 
-// 001: the clipboard listener, its text set over one connection and read over another.
+// PrxClipboard: the clipboard listener, its text set over one connection and read over another.
 var listener = new ClipboardMessageServerListener();
 listener.Start(0);
 foreach (string text in new[] { "copied text", null })
@@ -51,6 +51,6 @@ foreach (string text in new[] { "copied text", null })
         message.AddField(ClipboardMessageServer.TextField, text);
     await MessageServer.WriteMessage(connection.GetStream(), message);
     (await MessageServer.ReadMessage(connection.GetStream())).GetField(ClipboardMessageServer.TextField, out string clipboard);
-    Console.WriteLine($"001 {(text != null ? "set" : "read")} on port {listener.Port}: \"{clipboard}\"");
+    Console.WriteLine($"PrxClipboard {(text != null ? "set" : "read")} on port {listener.Port}: \"{clipboard}\"");
 }
 listener.Stop();
